@@ -210,14 +210,14 @@ namespace RALVAVEX.Net.Http
         /// <param name="timeout"></param>
         /// <returns></returns>
         [RALVAVEXLogIntercept]
-        RALVAVEXHttpResponse DownloadFile(string url,string savePath, HeaderParameter header = null, Method method= Method.GET, IDictionary<string, object> body = null, int timeout = 100);
+        RALVAVEXHttpResponse DownloadFile(string url,string savePath, HeaderParameter header = null, Method method= Method.Get, IDictionary<string, object> body = null, int timeout = 100);
 
         /// <summary>
         /// Timeouts default to 10 for plain calls, 60 for upload and 100 for download, in the same
         /// unit the implementation uses.
         /// </summary>
         [RALVAVEXLogIntercept]
-        System.Threading.Tasks.Task<RALVAVEXHttpResponse> DownloadFileAsync(string url, string savePath, HeaderParameter header = null, Method method = Method.GET, IDictionary<string, object> body = null, int timeout = 100);
+        System.Threading.Tasks.Task<RALVAVEXHttpResponse> DownloadFileAsync(string url, string savePath, HeaderParameter header = null, Method method = Method.Get, IDictionary<string, object> body = null, int timeout = 100);
 
 
         

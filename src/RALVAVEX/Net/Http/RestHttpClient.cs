@@ -183,6 +183,14 @@ namespace RALVAVEX.Net.Http
             return client;
         }
 
+        private RestClient GetRestPostClient<D>(string url,
+            HeaderParameter header,
+            D reqBody, int timeout,
+            out RestRequest restRequest) where D : class
+        {
+            return GetRestPostClient(url, header, reqBody as IDictionary<string, object> ?? reqBody?.AsDictionary(), timeout, out restRequest);
+        }
+
 
         #region Get
 
@@ -309,6 +317,20 @@ namespace RALVAVEX.Net.Http
 
         #region Upload
 
+        private static void InitMultipartDataContent<D>(byte[] bytes, string fileName, RestRequest request, D body) where D : class
+        {
+            request.AddFile(fileName, bytes, fileName);
+            if (body != null)
+            {
+                foreach (KeyValuePair<string, object> kv in body.AsDictionary())
+                {
+                    if (kv.Value != null)
+                    {
+                        request.AddParameter(kv.Key, kv.Value.ToString());
+                    }
+                }
+            }
+        }
 
         public RALVAVEXHttpResponse<T> HttpClientPostUpload<D, T>(string url, byte[] bytes, string fileName, D body = null, HeaderParameter header = null, int timeout = 60)
             where T : class

@@ -208,7 +208,7 @@ namespace RALVAVEX.Net.Http.Trace
         /// <param name="traceType">跟踪类型是当前类的名称还是当前版本(1：类型 2：版本号)</param>
         /// <param name="currentMethod">当前方法</param>
         /// <returns></returns>
-        internal static string GetStackTraceModelInfo(string currentMethod, short traceType)
+        internal static string GetStackTraceModelInfo(string currentMethod, short traceType = 1)
         {
             //使用内建的类型跟踪查询参数已经设置
             if (traceType == 1 && !string.IsNullOrEmpty(AssemblyName))
