@@ -153,7 +153,7 @@ namespace RALVAVEX.Net.Http
         {
             restRequest = null;
             var client = GetRestClient(url, Method.Post, header, timeout, out restRequest);
-            header = header ?? new HeaderParameter(HttpContentType.Json);
+            header = header ?? new HeaderParameter(HttpContentType.Default);
             if (header.ContentType == HttpContentType.Default)//Content-Type = multipart/form-data
             {
                 if (reqBody != null)
@@ -167,7 +167,7 @@ namespace RALVAVEX.Net.Http
                     }
                 }
             }
-            else if (header.ContentType == HttpContentType.Json)//Content-Type = application/json; charset=utf-8
+            else if (header.ContentType == HttpContentType.Json)//Content-Type = application/json
             {
                 if (reqBody != null)
                 {
@@ -176,7 +176,7 @@ namespace RALVAVEX.Net.Http
                         NullValueHandling = NullValueHandling.Ignore
                     };
                     string jsonbody = JsonConvert.SerializeObject(reqBody, Newtonsoft.Json.Formatting.Indented, configex);
-                    restRequest.AddParameter("application/json; charset=utf-8", jsonbody, ParameterType.RequestBody);
+                    restRequest.AddParameter("application/json", jsonbody, ParameterType.RequestBody);
                     restRequest.RequestFormat = DataFormat.Json;
                 }
             }
@@ -336,6 +336,7 @@ namespace RALVAVEX.Net.Http
             where T : class
             where D : class
         {
+            header = header ?? new HeaderParameter(HttpContentType.UploadFile);
             var client = GetRestClient(url, Method.Post, header, timeout, out RestRequest request);
             InitMultipartDataContent(bytes, fileName, request, body);
             request.AlwaysMultipartFormData = true;
