@@ -132,7 +132,7 @@ namespace RALVAVEX.Net.Http
             int timeout,
             out RestRequest restRequest)
         {
-            var client = GetRestClient(url, Method.Get, header, 300, out restRequest);
+            var client = GetRestClient(url, Method.Get, header, timeout, out restRequest);
             if (reqParam != null)
             {
                 foreach (KeyValuePair<string, object> kv in reqParam)
