@@ -115,6 +115,10 @@ namespace RALVAVEX.Net.Http.Tests
 
             await client.DownloadFileAsync(Echo, path, method: Method.Post, body: body);
             Assert.Equal("v", JsonConvert.DeserializeObject<Echo>(File.ReadAllText(path)).Form["k"]);
+
+            File.WriteAllText(path, "kept");
+            Assert.Equal(HttpStatusCode.NotFound, client.DownloadFile(TestServer.Url + "/missing", path).StatusCode);
+            Assert.Equal("kept", File.ReadAllText(path));
             File.Delete(path);
         }
 

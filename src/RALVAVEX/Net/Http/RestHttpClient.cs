@@ -403,15 +403,17 @@ namespace RALVAVEX.Net.Http
                 }
             }
             var resp = client.Execute(request);
-            if (resp.RawBytes != null)
+            if (resp.IsSuccessful && resp.RawBytes != null)
             {
                 File.WriteAllBytes(savePath, resp.RawBytes);
             }
             return new RALVAVEXHttpResponse()
             {
                 Content = savePath,
-                ResponseStatus = ResponseStatus.Completed,
-                StatusCode = HttpStatusCode.OK
+                ErrorException = resp.ErrorException,
+                ErrorMessage = resp.ErrorMessage,
+                ResponseStatus = resp.ResponseStatus,
+                StatusCode = resp.StatusCode
             };
         }
 
