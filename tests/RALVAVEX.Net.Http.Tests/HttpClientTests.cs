@@ -91,6 +91,10 @@ namespace RALVAVEX.Net.Http.Tests
             Assert.Equal("<a>1</a>", echo.Body);
             Assert.StartsWith("application/xml", echo.Headers["content-type"]);
             Assert.Equal("<b>2</b>", Read(await client.PostXmlAsync(Echo, "<b>2</b>")).Body);
+
+            var header = new HeaderParameter(HttpContentType.Xml);
+            header.Headers["Content-Type"] = "text/xml";
+            Assert.StartsWith("text/xml", Read(client.PostXml(Echo, "<c>3</c>", header)).Headers["content-type"]);
         }
 
         [Fact]

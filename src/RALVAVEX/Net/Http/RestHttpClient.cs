@@ -88,9 +88,9 @@ namespace RALVAVEX.Net.Http
                 {
                     string key = hearderkv.Key;
                     string value = (hearderkv.Value == null ? "" : hearderkv.Value.ToString());
-                    if (key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+                    if (key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) && EnumsNET.Enums.TryParse(value, out HttpContentType contentType))
                     {
-                        value = EnumsNET.Enums.AsString(EnumsNET.Enums.Parse<HttpContentType>(value), EnumFormat.Description);
+                        value = EnumsNET.Enums.AsString(contentType, EnumFormat.Description);
                     }
                     if (key.Equals(Constants.RALVAVEXTraceID, StringComparison.OrdinalIgnoreCase))
                     {
