@@ -99,6 +99,12 @@ namespace RALVAVEX.Net.Http.Trace
                 return string.Empty;
             }
 
+            if (!string.IsNullOrEmpty(userIp))
+            {
+                //当使用nginx代理且多层代理时可能请求地址被转换地址加port（如：X-FORWARDED-FOR：AA.AA.AA.AA，BB.BB.BB.BB）
+                //故而截取前面的第一个有效ip地址。
+                userIp = userIp.Split(',').FirstOrDefault();
+            }
             if (userIp != null && userIp.Equals("::1", StringComparison.InvariantCultureIgnoreCase))
             {
                 userIp = "127.0.0.1";
@@ -113,12 +119,6 @@ namespace RALVAVEX.Net.Http.Trace
                 userIp = userIp.Split(':').FirstOrDefault();
             }
 
-            if (!string.IsNullOrEmpty(userIp))
-            {
-                //当使用nginx代理且多层代理时可能请求地址被转换地址加port（如：X-FORWARDED-FOR：AA.AA.AA.AA，BB.BB.BB.BB）
-                //故而截取前面的第一个有效ip地址。
-                userIp = userIp.Split(',').FirstOrDefault();
-            }
             if (userIp == null)
             {
                 return string.Empty;
