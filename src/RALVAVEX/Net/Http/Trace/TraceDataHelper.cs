@@ -241,7 +241,7 @@ namespace RALVAVEX.Net.Http.Trace
             }
 
             //作者将参数赋值为空,跟踪类型不为空,说明作者初始化了跟踪，但是未给赋值
-            if (string.IsNullOrEmpty(AssemblyName))
+            if (traceType == 1 && string.IsNullOrEmpty(AssemblyName))
             {
                 AssemblyName = "未找到";
                 AssemblyVersion = "0.0.0";
