@@ -47,15 +47,15 @@ namespace RALVAVEX.Net.Http
             }
             Uri uri = new Uri(url);
             //服务器域名
-            var serveDomian = uri.Scheme + "://" + uri.Authority;
+            var serverDomain = uri.Scheme + "://" + uri.Authority;
             //路径
-            var serveResource = uri.PathAndQuery;
+            var serverResource = uri.PathAndQuery;
 
             header = header ?? new HeaderParameter(HttpContentType.Default);
-            header.Origin = serveDomian;
+            header.Origin = serverDomain;
             //Option中统一设置Http请求的host、请求结果不抛异常
 
-            var client = new RestClient(new RestClientOptions(serveDomian)
+            var client = new RestClient(new RestClientOptions(serverDomain)
             {
                 UserAgent = header.UserAgent,
                 ThrowOnAnyError = false,
@@ -63,7 +63,7 @@ namespace RALVAVEX.Net.Http
                 Timeout = TimeSpan.FromSeconds(timeout)
             });
 
-            restRequest = new RestRequest(serveResource, method);
+            restRequest = new RestRequest(serverResource, method);
             if (header != null)
             {
                 IDictionary<string, object> headerdic=header.AsDictionary();
@@ -84,10 +84,10 @@ namespace RALVAVEX.Net.Http
                 }
                 bool haveTraceHeader = false;
                 bool isReferer = false;
-                foreach (var hearderkv in headerdic)
+                foreach (var headerkv in headerdic)
                 {
-                    string key = hearderkv.Key;
-                    string value = (hearderkv.Value == null ? "" : hearderkv.Value.ToString());
+                    string key = headerkv.Key;
+                    string value = (headerkv.Value == null ? "" : headerkv.Value.ToString());
                     if (key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) && EnumsNET.Enums.TryParse(value, out HttpContentType contentType))
                     {
                         value = EnumsNET.Enums.AsString(contentType, EnumFormat.Description);
