@@ -154,7 +154,7 @@ namespace RALVAVEX.Net.Http
             restRequest = null;
             var client = GetRestClient(url, Method.Post, header, timeout, out restRequest);
             header = header ?? new HeaderParameter(HttpContentType.Default);
-            if (header.ContentType == HttpContentType.Default)//Content-Type = multipart/form-data
+            if (header.ContentType == HttpContentType.Default)//Content-Type = application/x-www-form-urlencoded
             {
                 if (reqBody != null)
                 {
