@@ -2,6 +2,7 @@ using AspectCore.DynamicProxy;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using RestSharp;
 
@@ -49,7 +50,7 @@ namespace RALVAVEX.Net.Http.Extensions
             #region 参数校验
             // Only the first argument is logged as the target URL, which holds because every
             // intercepted method takes the URL first.
-            var p = context.Parameters.Any() ? ( context.Parameters)[0] : "无参数";
+            var toUrl = context.Parameters.Any() ? context.Parameters[0] : "无参数";
             //前置
             
             var dicInfo = new Dictionary<string, string>
@@ -60,7 +61,7 @@ namespace RALVAVEX.Net.Http.Extensions
                 { "DateTime",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")},
                 { "LocalIpAddress",RALVAVEXHttp.GetTraceData(Trace.TraceType.LocalIpAddress)},
                 { "HttpMethod",RALVAVEXHttp.GetTraceData(Trace.TraceType.HttpMethod)},
-                { "ToUrl",p.ToString()}
+                { "ToUrl",toUrl.ToString()}
             };
             #endregion
 
@@ -76,7 +77,7 @@ namespace RALVAVEX.Net.Http.Extensions
                     // names a timeout, and is logged as status 408.
                     if(response.ErrorException!=null && (response.ErrorMessage=="The operation has timed out." || response.ErrorMessage.Contains("超时")) || response.ResponseStatus== ResponseStatus.TimedOut)
                     {
-                        dicInfo["StatusCode"] = 408.ToString();
+                        dicInfo["StatusCode"] = ((int)HttpStatusCode.RequestTimeout).ToString();
                         dicInfo["ResponseStatus"] = ResponseStatus.TimedOut.ToString();
                         dicInfo["ErrorMessage"] = response.ErrorMessage;
                     }
