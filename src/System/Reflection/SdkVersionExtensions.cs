@@ -12,12 +12,11 @@ namespace System.Reflection
             AssemblyName assemblyName = asm.GetName();
             var name = assemblyName.Name;
             var version = (asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? assemblyName.Version.ToString());
-            SdkVersion sdkModel = new SdkVersion
+            return new SdkVersion
             {
                 Name = name,
                 Version = version
             };
-            return sdkModel;
         }
     }
 

@@ -20,8 +20,7 @@ namespace RALVAVEX.Net.Http
         private static string GetOriginFromUri(string url)
         {
             Uri uri = new Uri(url);
-            string origin = $"{uri.Scheme}://{uri.DnsSafeHost}:{uri.Port}";
-            return origin;
+            return $"{uri.Scheme}://{uri.DnsSafeHost}:{uri.Port}";
         }
 
         /// <summary>

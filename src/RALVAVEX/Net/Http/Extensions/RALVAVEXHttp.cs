@@ -141,7 +141,6 @@ namespace RALVAVEX.Net.Http.Extensions
         /// <returns></returns>
         public static string GetTraceData(Trace.TraceType traceType)
         {
-            var data = string.Empty;
             // Unknown trace types fall through to an empty string rather than throwing.
             switch (traceType)
             {
@@ -161,7 +160,7 @@ namespace RALVAVEX.Net.Http.Extensions
                     // When the config has no ApplicationName the fixed default text is returned.
                     return Trace.TraceDataHelper.GetApolloConfigFromNS("AppSettings", "ApplicationName", "默认项目");
                 default:
-                    return data;
+                    return string.Empty;
             }
 
         }
@@ -241,8 +240,7 @@ namespace RALVAVEX.Net.Http.Extensions
             where D : class
             where T : class
         {
-            HttpContentType contentType = HttpContentType.Default;
-            return client.Post<D,T>(url, body, new HeaderParameter(contentType, authorization));
+            return client.Post<D,T>(url, body, new HeaderParameter(HttpContentType.Default, authorization));
         }
     }
 }
