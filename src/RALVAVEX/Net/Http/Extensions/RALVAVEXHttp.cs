@@ -18,7 +18,7 @@ namespace RALVAVEX.Net.Http.Extensions
         private static volatile object lockObj = new object();
 
         /// <summary>
-        /// Built lazily on first use of Default; once set it is kept for the life of the process.
+        /// Built lazily on first use of Default; kept until Default is assigned.
         /// </summary>
         private static IHttpClient httpClient;
 
